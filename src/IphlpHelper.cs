@@ -1,3 +1,4 @@
+using System.Net;
 using System.Runtime.InteropServices;
 
 namespace ecarddispatcher
@@ -21,6 +22,53 @@ namespace ecarddispatcher
         public uint dwNumEntries;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 1, ArraySubType = UnmanagedType.Struct)]
         public MIB_TCPROW_OWNER_PID[] table;
+    }
+
+    /// <summary>
+    /// One row of MIB_TCPTABLE_OWNER_PID: six DWORDs. Addresses and ports are in network byte
+    /// order; a port fills only the low two bytes of its DWORD.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MIB_TCPROW_OWNER_PID
+    {
+        public uint dwState;
+        public uint dwLocalAddr;
+        public uint dwLocalPort;
+        public uint dwRemoteAddr;
+        public uint dwRemotePort;
+        public uint dwOwningPid;
+
+        public MibTcpState State => (MibTcpState)dwState;
+        public IPAddress LocalAddress => new IPAddress(dwLocalAddr);
+        public IPAddress RemoteAddress => new IPAddress(dwRemoteAddr);
+        public ushort LocalPort => (ushort)IPAddress.NetworkToHostOrder((short)dwLocalPort);
+        public ushort RemotePort => (ushort)IPAddress.NetworkToHostOrder((short)dwRemotePort);
+        public int ProcessId => (int)dwOwningPid;
+    }
+
+    /// <summary>
+    /// One row of MIB_TCP6TABLE_OWNER_PID, in the same byte orders as the IPv4 row.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MIB_TCP6ROW_OWNER_PID
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        public byte[] ucLocalAddr;
+        public uint dwLocalScopeId;
+        public uint dwLocalPort;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+        public byte[] ucRemoteAddr;
+        public uint dwRemoteScopeId;
+        public uint dwRemotePort;
+        public uint dwState;
+        public uint dwOwningPid;
+
+        public MibTcpState State => (MibTcpState)dwState;
+        public IPAddress LocalAddress => new IPAddress(ucLocalAddr, dwLocalScopeId);
+        public IPAddress RemoteAddress => new IPAddress(ucRemoteAddr, dwRemoteScopeId);
+        public ushort LocalPort => (ushort)IPAddress.NetworkToHostOrder((short)dwLocalPort);
+        public ushort RemotePort => (ushort)IPAddress.NetworkToHostOrder((short)dwRemotePort);
+        public int ProcessId => (int)dwOwningPid;
     }
 
     /// <summary>
