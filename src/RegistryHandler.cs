@@ -35,8 +35,8 @@ namespace ecarddispatcher
 
 
         /// <summary>
-        /// The dictionary is keyed by port, so two sessions bound to the same port make Add throw
-        /// ArgumentException.
+        /// The dictionary is keyed by port; when two sessions are bound to the same port, the last
+        /// one read stands for it, and the other is left for a later pass.
         /// </summary>
         public static Dictionary<int, string> GetAllRegisteredPorts()
         {
@@ -47,7 +47,7 @@ namespace ecarddispatcher
             {
                 // Any value under Sessions that is not a DWORD makes this cast throw.
                 int portValue = (int)registryKey.GetValue(valueName);
-                ports.Add(portValue, valueName);
+                ports[portValue] = valueName;
             }
 
             return ports;

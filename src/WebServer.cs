@@ -85,9 +85,17 @@ namespace ecarddispatcher
             catch (Exception e)
             {
                 DispatcherEventSource.Log.Error(e.ToString());
-                // If a response body was already written before the exception, setting the status
-                // here may itself throw.
-                SendResponse(ctx, "An error was encountered.", 500);
+                // Setting the status throws when a body was already written or the response is
+                // closed (as Mono does after answering 411 itself); that is only logged, so it
+                // does not escape the pool thread and end the service.
+                try
+                {
+                    SendResponse(ctx, "An error was encountered.", 500);
+                }
+                catch (Exception sendError)
+                {
+                    DispatcherEventSource.Log.Error(sendError.ToString());
+                }
             }
             finally
             {
