@@ -104,8 +104,10 @@ static void find_owners(Entry *rows, int n)
             link[len] = 0;
             if (sscanf(link, "socket:[%lu]", &inode) != 1) continue;
             for (int i = 0; i < n; i++)
-                if (rows[i].inode == inode && inode != 0)
+                if (rows[i].inode == inode) {
                     rows[i].pid = (uint32_t)atoi(pd->d_name);
+                    break;
+                }
         }
         closedir(fds);
     }
