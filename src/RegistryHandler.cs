@@ -50,6 +50,7 @@ namespace ecarddispatcher
                 ports[portValue] = valueName;
             }
 
+            registryKey.Close();
             return ports;
         }
 
@@ -120,6 +121,7 @@ namespace ecarddispatcher
             var registryPath = @"SYSTEM\CurrentControlSet\Services\LT_Dispatcher";
             var lxRegistryKey = Registry.LocalMachine.OpenSubKey(registryPath, true);
             var key = lxRegistryKey.CreateSubKey("Sessions");
+            lxRegistryKey.Close();
             return key;
         }
     }

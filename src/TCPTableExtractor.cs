@@ -15,12 +15,13 @@ namespace ecarddispatcher
 		const int AF_INET = 2;    // IP_v4
 		const int AF_INET6 = 23;  // IP_v6
 		const uint NO_ERROR = 0;
+		const uint ERROR_INSUFFICIENT_BUFFER = 122;
 
 		#region DLLImports
 		/// <summary>
 		/// Each table is read in two calls. The first passes a null buffer to learn the size, and
-		/// the second fills the buffer. If the table grows between the calls, the second call fails
-		/// and an empty list is returned.
+		/// the second fills the buffer. If the table grows between the calls, the buffer is enlarged
+		/// to the size the failed call gives and the fill is tried again.
 		/// </summary>
 		[DllImport("iphlpapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
 		static extern uint GetExtendedTcpTable(IntPtr pTcpTable, ref int pdwSize, bool bOrder,
@@ -35,14 +36,15 @@ namespace ecarddispatcher
 
 		/// <summary>
 		/// IPv4 is checked before IPv6, and the first matching row decides. The result is -1 when
-		/// neither table has this local port.
+		/// neither table has this local port, or when the owner's session cannot be read.
 		/// </summary>
 		public static int GetSessionIDFromPort(int port)
 		{
 			TcpProcessRecord ipv4record = GetIPv4RecordFromPort(port);
 			if (ipv4record != null)
 			{
-				ProcessIdToSessionId(Convert.ToUInt32(ipv4record.ProcessId), out var sessionId);
+				if (!ProcessIdToSessionId(Convert.ToUInt32(ipv4record.ProcessId), out var sessionId))
+					return -1;
 				return Convert.ToInt32(sessionId);
 			}
 			else
@@ -50,7 +52,8 @@ namespace ecarddispatcher
 				TcpProcessRecord row = GetIPv6RecordFromPort(port);
 				if (row != null)
 				{
-					ProcessIdToSessionId(Convert.ToUInt32(row.ProcessId), out var sessionIdv6);
+					if (!ProcessIdToSessionId(Convert.ToUInt32(row.ProcessId), out var sessionIdv6))
+						return -1;
 					return Convert.ToInt32(sessionIdv6);
 				}
 				else
@@ -59,8 +62,8 @@ namespace ecarddispatcher
 		}
 
 		/// <summary>
-		/// The first record with this local port decides. GetRecordsFromPorts lists IPv4 rows
-		/// before IPv6 rows.
+		/// The first record with this local port decides, and -1 stands for no record or an
+		/// unreadable session. GetRecordsFromPorts lists IPv4 rows before IPv6 rows.
 		/// </summary>
 		public static int GetSessionIDFromPort(int port, List<TcpProcessRecord> records)
 		{
@@ -68,7 +71,8 @@ namespace ecarddispatcher
 			{
 				if (record.LocalPort == port)
 				{
-					ProcessIdToSessionId(Convert.ToUInt32(record.ProcessId), out var sessionId);
+					if (!ProcessIdToSessionId(Convert.ToUInt32(record.ProcessId), out var sessionId))
+						return -1;
 					return Convert.ToInt32(sessionId);
 				}
 			}
@@ -145,8 +149,11 @@ namespace ecarddispatcher
 			// The finally block also frees the buffer on the early return.
 			try
 			{
-				if (
-					GetExtendedTcpTable(tcpTablePointer, ref bufferSize, true, AF_INET, TcpTableClass.TCP_TABLE_OWNER_PID_ALL) != NO_ERROR)
+				uint result;
+				while ((result =
+					GetExtendedTcpTable(tcpTablePointer, ref bufferSize, true, AF_INET, TcpTableClass.TCP_TABLE_OWNER_PID_ALL)) == ERROR_INSUFFICIENT_BUFFER)
+					tcpTablePointer = Marshal.ReAllocHGlobal(tcpTablePointer, (IntPtr)bufferSize);
+				if (result != NO_ERROR)
 				{
 					return new List<TcpProcessRecord>();
 				}
@@ -206,8 +213,11 @@ namespace ecarddispatcher
 			IntPtr tcpTablePointerLegacy = Marshal.AllocHGlobal(bufferSizeLegacy);
 			try
 			{
-				if (GetExtendedTcpTable(tcpTablePointerLegacy, ref bufferSizeLegacy, true, AF_INET6,
-						TcpTableClass.TCP_TABLE_OWNER_PID_ALL) != NO_ERROR)
+				uint result;
+				while ((result = GetExtendedTcpTable(tcpTablePointerLegacy, ref bufferSizeLegacy, true, AF_INET6,
+						TcpTableClass.TCP_TABLE_OWNER_PID_ALL)) == ERROR_INSUFFICIENT_BUFFER)
+					tcpTablePointerLegacy = Marshal.ReAllocHGlobal(tcpTablePointerLegacy, (IntPtr)bufferSizeLegacy);
+				if (result != NO_ERROR)
 				{
 					return new List<TcpProcessRecord>();
 				}
