@@ -47,7 +47,7 @@ namespace ecarddispatcher
 
             var ports = RegistryHandler.GetAllRegisteredPorts();
             // A port counts as unused when no TCP row has it as the local port.
-            var unusedPorts = TCPTableExtractor.ReturnAllTcpRecordsWithUnusedPorts(new List<int>(ports.Keys));
+            var unusedPorts = TCPTableExtractor.GetUnusedPorts(new List<int>(ports.Keys));
             var sessionids = new List<string>();
             foreach (var unusedPort in unusedPorts)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace ecarddispatcher
@@ -49,10 +48,10 @@ namespace ecarddispatcher
 			}
 			else
 			{
-				TcpProcessRecord row = GetIPv6RecordFromPort(port);
-				if (row != null)
+				TcpProcessRecord ipv6record = GetIPv6RecordFromPort(port);
+				if (ipv6record != null)
 				{
-					if (!ProcessIdToSessionId(Convert.ToUInt32(row.ProcessId), out var sessionIdv6))
+					if (!ProcessIdToSessionId(Convert.ToUInt32(ipv6record.ProcessId), out var sessionIdv6))
 						return -1;
 					return Convert.ToInt32(sessionIdv6);
 				}
@@ -115,7 +114,7 @@ namespace ecarddispatcher
 		/// Returns the input ports that match no row in either table. Empty input gives an empty
 		/// list.
 		/// </summary>
-		public static List<int> ReturnAllTcpRecordsWithUnusedPorts(List<int> ports)
+		public static List<int> GetUnusedPorts(List<int> ports)
 		{
 
 			var unusedPorts = new List<int>(ports);
@@ -137,10 +136,8 @@ namespace ecarddispatcher
 		private static List<TcpProcessRecord> GetIPv4RecordsFromPorts(int[] ports)
 		{
 			// Set the size of the result to 0 in order to compute the correct size
-			int AF_INET = 2;
 			var portRecords = new List<TcpProcessRecord>();
 			int bufferSize = 0;
-			var dwNumEntriesField = typeof(MIB_TCPTABLE_OWNER_PID).GetField("dwNumEntries");
 			// Retrieve the required buffer size and put it in bufferSize.
 			GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, true, AF_INET, TcpTableClass.TCP_TABLE_OWNER_PID_ALL, 0);
 
@@ -163,7 +160,7 @@ namespace ecarddispatcher
 						typeof(MIB_TCPTABLE_OWNER_PID));
 				// Rows lie back to back, each rowStructSize bytes long.
 				var rowStructSize = Marshal.SizeOf(typeof(MIB_TCPROW_OWNER_PID));
-				var numEntries = (uint)dwNumEntriesField.GetValue(tab);
+				var numEntries = tab.dwNumEntries;
 				// data pointer is 4 bytes after start to skip over the dwNumEntries field
 				var rowPtr = (IntPtr)((Int64)tcpTablePointer + 4);
 				for (int i = 0; i < numEntries; i++)
@@ -204,32 +201,30 @@ namespace ecarddispatcher
 		/// </summary>
 		private static List<TcpProcessRecord> GetIPv6RecordsFromPorts(int[] ports)
 		{
-			var nextEntryOffset = 0;
 			var portRecords = new List<TcpProcessRecord>();
-			int bufferSizeLegacy = nextEntryOffset;
-			var dwNumEntriesFieldLegacy = typeof(MIB_TCP6TABLE_OWNER_PID).GetField("dwNumEntries");
-			GetExtendedTcpTable(IntPtr.Zero, ref bufferSizeLegacy, true, AF_INET6,
+			int bufferSize = 0;
+			GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, true, AF_INET6,
 				TcpTableClass.TCP_TABLE_OWNER_PID_ALL);
-			IntPtr tcpTablePointerLegacy = Marshal.AllocHGlobal(bufferSizeLegacy);
+			IntPtr tcpTablePointer = Marshal.AllocHGlobal(bufferSize);
 			try
 			{
 				uint result;
-				while ((result = GetExtendedTcpTable(tcpTablePointerLegacy, ref bufferSizeLegacy, true, AF_INET6,
+				while ((result = GetExtendedTcpTable(tcpTablePointer, ref bufferSize, true, AF_INET6,
 						TcpTableClass.TCP_TABLE_OWNER_PID_ALL)) == ERROR_INSUFFICIENT_BUFFER)
-					tcpTablePointerLegacy = Marshal.ReAllocHGlobal(tcpTablePointerLegacy, (IntPtr)bufferSizeLegacy);
+					tcpTablePointer = Marshal.ReAllocHGlobal(tcpTablePointer, (IntPtr)bufferSize);
 				if (result != NO_ERROR)
 				{
 					return new List<TcpProcessRecord>();
 				}
 
-				var tabLegacy =
-					 (MIB_TCP6TABLE_OWNER_PID)Marshal.PtrToStructure(tcpTablePointerLegacy,
+				var tab =
+					 (MIB_TCP6TABLE_OWNER_PID)Marshal.PtrToStructure(tcpTablePointer,
 						typeof(MIB_TCP6TABLE_OWNER_PID));
 				var rowStructSize = Marshal.SizeOf(typeof(MIB_TCP6ROW_OWNER_PID));
-				var numEntries = (uint)dwNumEntriesFieldLegacy.GetValue(tabLegacy);
+				var numEntries = tab.dwNumEntries;
 
 				// data pointer is 4 bytes after start to skip over the dwNumEntries field
-				var rowPtr = (IntPtr)((Int64)tcpTablePointerLegacy + 4);
+				var rowPtr = (IntPtr)((Int64)tcpTablePointer + 4);
 				for (int i = 0; i < numEntries; i++)
 				{
 					MIB_TCP6ROW_OWNER_PID record =
@@ -247,7 +242,7 @@ namespace ecarddispatcher
 			}
 			finally
 			{
-				Marshal.FreeHGlobal(tcpTablePointerLegacy);
+				Marshal.FreeHGlobal(tcpTablePointer);
 			}
 
 			return portRecords;
