@@ -28,7 +28,7 @@ namespace ecarddispatcher
             var registryValue = key.GetValue(sessionID);
             var port = -1;
             if (registryValue != null)
-                port = (int)key.GetValue(sessionID);
+                port = (int)registryValue;
             key.Close();
             return port;
         }
@@ -78,14 +78,14 @@ namespace ecarddispatcher
             {
                 // The 64-bit view makes a 32-bit process write the real SOFTWARE key rather than
                 // the WOW6432Node copy.
-                var LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                var SOFTWARE = LocalMachine.OpenSubKey("SOFTWARE", true);
-                var subKey = SOFTWARE.CreateSubKey("DorteLio");
+                var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                var softwareKey = localMachine.OpenSubKey("SOFTWARE", true);
+                var subKey = softwareKey.CreateSubKey("DorteLio");
                 // A bool is not an int or a string, so SetValue stores its text ("True" or
                 // "False") as REG_SZ.
                 subKey.SetValue("Dispatcher_Mode", enable);
                 subKey.Close();
-                SOFTWARE.Close();
+                softwareKey.Close();
                 var logMessage = $"Dispatcher mode set to {enable}";
                 DispatcherEventSource.Log.Information(logMessage);
             }
@@ -100,10 +100,10 @@ namespace ecarddispatcher
         {
             try
             {
-                var LocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                var SOFTWARE = LocalMachine.OpenSubKey("SOFTWARE", true);
-                SOFTWARE.DeleteSubKeyTree("DorteLio");
-                SOFTWARE.Close();
+                var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                var softwareKey = localMachine.OpenSubKey("SOFTWARE", true);
+                softwareKey.DeleteSubKeyTree("DorteLio");
+                softwareKey.Close();
             }
             catch (Exception e)
             {
@@ -119,9 +119,9 @@ namespace ecarddispatcher
         private static RegistryKey GetRegistryKey()
         {
             var registryPath = @"SYSTEM\CurrentControlSet\Services\LT_Dispatcher";
-            var lxRegistryKey = Registry.LocalMachine.OpenSubKey(registryPath, true);
-            var key = lxRegistryKey.CreateSubKey("Sessions");
-            lxRegistryKey.Close();
+            var serviceKey = Registry.LocalMachine.OpenSubKey(registryPath, true);
+            var key = serviceKey.CreateSubKey("Sessions");
+            serviceKey.Close();
             return key;
         }
     }
