@@ -1,7 +1,5 @@
 using System;
 using System.Net;
-using Microsoft.Win32;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -121,9 +119,9 @@ namespace ecarddispatcher
 
             var method = request.HttpMethod;
             var url = request.Url;
-            var eRemote = request.RemoteEndPoint.ToString();
+            var remoteEndPoint = request.RemoteEndPoint.ToString();
 
-            DispatcherEventSource.Log.Request(url.PathAndQuery, method, eRemote);
+            DispatcherEventSource.Log.Request(url.PathAndQuery, method, remoteEndPoint);
 
             // The comparison is exact and case-sensitive, so a trailing slash, a query string or a
             // differently cased host is not treated as a registration.
@@ -140,9 +138,9 @@ namespace ecarddispatcher
                             // The pattern is anchored only at the end, so a body such as
                             // "a=b&port=5" matches but then fails the Split below, because element
                             // 1 is "b&port".
-                            Regex myRegex = new Regex(@"port=\d+$",
+                            Regex portRegex = new Regex(@"port=\d+$",
                                 RegexOptions.IgnoreCase);
-                            if (!myRegex.IsMatch(postbody))
+                            if (!portRegex.IsMatch(postbody))
                             {
                                 SendResponse(ctx, "POST body is not in the right format (Port=x).", 400);
                                 return;
@@ -215,24 +213,24 @@ namespace ecarddispatcher
 
         private void Redirect(HttpListenerContext ctx, int port)
         {
-            string builder = new UriBuilder((ctx.Request.Url))
+            string redirectUrl = new UriBuilder(ctx.Request.Url)
             {
                 Port = port
             }.ToString();
 
-            ctx.Response.RedirectLocation = builder;
-            ctx.Response.Redirect(builder);
+            ctx.Response.RedirectLocation = redirectUrl;
+            ctx.Response.Redirect(redirectUrl);
 
-            var eRemote = ctx.Request.RemoteEndPoint.ToString();
+            var remoteEndPoint = ctx.Request.RemoteEndPoint.ToString();
 
-            DispatcherEventSource.Log.Redirect(builder, eRemote);
+            DispatcherEventSource.Log.Redirect(redirectUrl, remoteEndPoint);
         }
 
         private void SendResponse(HttpListenerContext ctx, string message, int status)
         {
             ctx.Response.StatusCode = status;
 
-            var eRemote = ctx.Request.RemoteEndPoint.ToString();
+            var remoteEndPoint = ctx.Request.RemoteEndPoint.ToString();
 
             // With a null message only the status is set and nothing is logged.
             if (message != null)
@@ -241,7 +239,7 @@ namespace ecarddispatcher
                 ctx.Response.ContentLength64 = buffer.Length;
                 ctx.Response.OutputStream.Write(buffer, 0, buffer.Length);
 
-                DispatcherEventSource.Log.Response(message, status, eRemote);
+                DispatcherEventSource.Log.Response(message, status, remoteEndPoint);
             }
         }
     }
