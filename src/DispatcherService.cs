@@ -26,8 +26,7 @@ namespace ecarddispatcher
         public int GetNewListeningPort(int remotePort)
         {
             var sessionID = TCPTableExtractor.GetSessionIDFromPort(remotePort);
-            var port = RegistryHandler.GetPortFromSessionID(sessionID.ToString());
-            return port;
+            return RegistryHandler.GetPortFromSessionID(sessionID.ToString());
         }
     }
 }

@@ -86,8 +86,7 @@ namespace ecarddispatcher
                 subKey.SetValue("Dispatcher_Mode", enable);
                 subKey.Close();
                 softwareKey.Close();
-                var logMessage = $"Dispatcher mode set to {enable}";
-                DispatcherEventSource.Log.Information(logMessage);
+                DispatcherEventSource.Log.Information($"Dispatcher mode set to {enable}");
             }
             catch (Exception e)
             {
